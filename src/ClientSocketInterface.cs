@@ -1,0 +1,210 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+using Dratavo.Logging;
+
+namespace Dratavo.SocketInterface
+{
+    public class ClientSocketInterface : BaseSocketInterface
+    {
+        private readonly BufferManager _bufferManager;
+        private readonly IPAddress _remoteAddress;
+        private readonly ClientSocketOptions _options;
+        private Socket _udpSocket;
+
+        public int Port { get; protected set; }
+
+        public ClientSocketInterface(string hostName, int port, ClientSocketOptions options = ClientSocketOptions.TcpAndUdp)
+            : this(Dns.GetHostEntry(hostName).AddressList.FirstOrDefault(p => p.AddressFamily == AddressFamily.InterNetwork), port, ClientSocketOptions.TcpAndUdp)
+        {
+            _options = options;
+        }
+
+        public ClientSocketInterface(IPAddress remoteAddress, int port, ClientSocketOptions options = ClientSocketOptions.TcpAndUdp)
+            : base(0)
+        {
+            _options = options;
+            _remoteAddress = remoteAddress;
+            Port = port;
+
+            _bufferManager = new BufferManager(12000, 3000);
+
+            Socket = new Socket(_remoteAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp){NoDelay = true};
+
+            IsAuthenticated = true;
+        }
+
+        public event EventHandler Connecting;
+
+        protected bool Connect(int millisecondsTimeout = 2000)
+        {
+            IAsyncResult result = null;
+            bool result2 = false;
+
+            try
+            {
+                result = Socket.BeginConnect(_remoteAddress, Port, null, null);
+                result2 = result.AsyncWaitHandle.WaitOne(millisecondsTimeout, true);
+            }
+            catch (SocketException s)
+            {
+                Logger.Warn(s, "[ClientSocketInterface] Async connection failed, trying synchronous method...");
+                try
+                {
+                    Socket.Connect(_remoteAddress, Port);
+                    result2 = true;
+                }
+                catch (Exception ex2)
+                {
+                    Logger.Error(ex2, "[ClientSocketInterface] Synchronous connection failed!");
+                }
+            }
+
+            try
+            {
+                if (result2 && result != null)
+                {
+                    Socket.EndConnect(result);
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, "Failed to call EndConnect on connected socket.");
+                result2 = false;
+            }
+
+            try
+            {
+                if (!result2 || !Socket.Connected)
+                {
+                    Socket.Close(0);
+                    return false;
+                }
+            }
+            catch
+            {
+                return false;
+            }
+
+            InitializeConnection(Socket);
+
+            return true;
+        }
+
+        private void InitializeConnection(Socket socket)
+        {
+            var tcpS = new SocketAsyncEventArgs() { AcceptSocket = socket };
+            tcpS.Completed += Tcp_SendCompleted;
+            _bufferManager.SetBuffer(tcpS);
+
+            var tcpR = new SocketAsyncEventArgs() { AcceptSocket = socket };
+            tcpR.Completed += Tcp_ReceiveCompleted;
+            _bufferManager.SetBuffer(tcpR);
+
+            SocketAsyncEventArgs udpS = null;
+            SocketAsyncEventArgs udpR = null;
+            if (_options == ClientSocketOptions.UdpOnly || _options == ClientSocketOptions.TcpAndUdp)
+            {
+                // Create UDP Socket.
+                _udpSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                _udpSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.PacketInformation, true);
+
+                var remoteEp = new IPEndPoint(_remoteAddress, Port);
+
+                udpS = new SocketAsyncEventArgs();
+                udpS.Completed += Udp_SendCompleted;
+                udpS.RemoteEndPoint = remoteEp;
+                _bufferManager.SetBuffer(udpS);
+
+                udpR = new SocketAsyncEventArgs();
+                udpR.Completed += Udp_ReceiveCompleted;
+                udpR.RemoteEndPoint = remoteEp;
+                _bufferManager.SetBuffer(udpR);
+            }
+
+            Initialize(socket, null, tcpS, tcpR, _udpSocket, null, udpS, false, udpR);
+        }
+
+        public void SendTestMessage()
+        {
+            var outgoingMessageString = Encoding.UTF8.GetBytes("Hello World!");
+            var outgoingMessage = Message.FromOutgoing(0, outgoingMessageString, 1, false, OutgoingChannelProcessor);
+            OutgoingChannelProcessor.SendMessage(outgoingMessage);
+        }
+
+        private void Tcp_ReceiveCompleted(object sender, SocketAsyncEventArgs e)
+        {
+            var e1 = (IncomingChannelProcessor)e.UserToken;
+            if (e1 == null)  return;
+
+            // determine which type of operation just finished and call the associated handler.
+            var op = e.LastOperation;
+            if (op == SocketAsyncOperation.Receive)
+                e1.ProcessReceive(e);
+            else
+            {
+                throw new Exception("Invalid operation");
+            }
+        }
+
+        private void Tcp_SendCompleted(object sender, SocketAsyncEventArgs e)
+        {
+            var e1 = (OutgoingChannelProcessor)e.UserToken;
+            if (e1 == null)  return;
+
+            // determine which type of operation just finished and call the associated handler.
+            var op = e.LastOperation;
+            if (op == SocketAsyncOperation.Send)
+                e1.ProcessSend(e);
+            else
+            {
+                throw new Exception("Invalid operation");
+            }
+        }
+
+        private void Udp_SendCompleted(object sender, SocketAsyncEventArgs e)
+        {
+            var e1 = (OutgoingChannelProcessor)e.UserToken;
+            if (e1 == null)  return;
+
+            // determine which type of operation just finished and call the associated handler.
+            var op = e.LastOperation;
+            if (op == SocketAsyncOperation.SendTo)
+                e1.ProcessSend(e);
+            else
+            {
+                throw new Exception("Invalid operation");
+            }
+        }
+
+        private void Udp_ReceiveCompleted(object sender, SocketAsyncEventArgs e)
+        {
+            var e1 = (IncomingUdpChannelProcessor)e.UserToken;
+            if (e1 == null)  return;
+
+            // determine which type of operation just finished and call the associated handler.
+            var op = e.LastOperation;
+            if (op == SocketAsyncOperation.ReceiveFrom || op == SocketAsyncOperation.ReceiveMessageFrom)
+                e1.ProcessReceive(e);
+            else
+            {
+                throw new Exception("Invalid operation");
+            }
+        }
+
+        public override void Dispose()
+        {
+            if (_isDisposing) return;
+            base.Dispose();
+            if (_udpSocket != null) _udpSocket.Dispose();
+        }
+
+        public void Disconnect(SocketDisconnectReason reason)
+        {
+            RaiseDisconnect(reason);
+        }
+    }
+}
