@@ -44,6 +44,9 @@ namespace Dratavo.SocketInterface
             IAsyncResult result = null;
             bool result2 = false;
 
+            var connecting = Connecting;
+            if (connecting != null) connecting(this, EventArgs.Empty);
+
             try
             {
                 result = Socket.BeginConnect(_remoteAddress, Port, null, null);
