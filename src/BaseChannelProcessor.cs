@@ -15,6 +15,7 @@ namespace Dratavo.SocketInterface
         private readonly SocketAsyncEventArgs _e;
         private readonly ChannelType _type;
         private readonly Socket _socket;
+        private readonly int _bufferSize;
         private readonly Queue<Message> _sendQueue = new Queue<Message>();
         private Message _sendingMessage;
         private Message _incomingMessage;
@@ -26,6 +27,7 @@ namespace Dratavo.SocketInterface
             _e = e;
             _type = type;
             _socket = socket;
+            _bufferSize = e.Count;
             e.UserToken = this;
         }
 
@@ -48,10 +50,17 @@ namespace Dratavo.SocketInterface
 
         public void StartReceive(SocketAsyncEventArgs e)
         {
+            var socketInterface = _socketInterface;
+            if (socketInterface == null) return;
             bool pending;
             try
             {
-                pending = _socket.ReceiveAsync(e);
+                if (_type == ChannelType.Tcp)
+                    pending = _socket.ReceiveAsync(e);
+                else if (socketInterface.IsServer)
+                    pending = _socket.ReceiveFromAsync(e);
+                else
+                    pending = _socket.ReceiveMessageFromAsync(e);
             }
             catch (ObjectDisposedException)
             {
@@ -125,14 +134,19 @@ namespace Dratavo.SocketInterface
 
         private void StartSend(Message message)
         {
+            // A datagram carries the whole message; the stream takes it in pieces.
+            if (_type == ChannelType.Udp)
+                _e.SetBufferLength(message.WriteOutgoingData(_e.GetSendBuffer(_bufferSize)));
+            else
+                message.WriteOutgoingData(_e.Offset, _e, 0);
             _sendingMessage = message;
-            message.WriteOutgoingData(_e.Offset, _e, 0);
             Send(_e);
         }
 
         private void Send(SocketAsyncEventArgs e)
         {
-            if (!_socket.SendAsync(e)) ProcessSend(e);
+            var pending = _type == ChannelType.Udp ? _socket.SendToAsync(e) : _socket.SendAsync(e);
+            if (!pending) ProcessSend(e);
         }
 
         public virtual void Dispose()

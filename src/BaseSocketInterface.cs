@@ -19,7 +19,10 @@ namespace Dratavo.SocketInterface
         public Socket Socket { get; protected set; }
         public bool IsAuthenticated { get; set; }
         public bool IsDisconnecting { get { return _isDisconnecting != 0; } }
+        public bool IsServer { get; private set; }
         public OutgoingChannelProcessor OutgoingChannelProcessor { get; private set; }
+        public OutgoingChannelProcessor OutgoingUdpChannelProcessor { get; private set; }
+        public IncomingUdpChannelProcessor IncomingUdpChannelProcessor { get; private set; }
 
         public event EventHandler<SocketDisconnectEventArgs> Disconnected;
         public event EventHandler<MessageEventArgs> MessageReceived;
@@ -27,8 +30,16 @@ namespace Dratavo.SocketInterface
         protected void Initialize(Socket tcpSocket, ISocketEventArgsPool tcpPool, SocketAsyncEventArgs tcpSend, SocketAsyncEventArgs tcpReceive,
             Socket udpSocket, ISocketEventArgsPool udpPool, SocketAsyncEventArgs udpSend, bool isServer, SocketAsyncEventArgs udpReceive)
         {
+            IsServer = isServer;
             OutgoingChannelProcessor = new OutgoingChannelProcessor(this, tcpPool, tcpSend, ChannelType.Tcp, tcpSocket);
             _incomingChannelProcessor = new IncomingChannelProcessor(this, tcpPool, tcpReceive, ChannelType.Tcp, tcpSocket);
+            if (udpSend != null)
+                OutgoingUdpChannelProcessor = new OutgoingChannelProcessor(this, udpPool, udpSend, ChannelType.Udp, udpSocket);
+            if (udpReceive != null)
+            {
+                IncomingUdpChannelProcessor = new IncomingUdpChannelProcessor(this, udpPool, udpReceive, udpSocket);
+                IncomingUdpChannelProcessor.StartReceive(udpReceive);
+            }
             _incomingChannelProcessor.StartReceive(tcpReceive);
         }
 
@@ -74,6 +85,8 @@ namespace Dratavo.SocketInterface
             }
             if (OutgoingChannelProcessor != null) OutgoingChannelProcessor.Dispose();
             if (_incomingChannelProcessor != null) _incomingChannelProcessor.Dispose();
+            if (OutgoingUdpChannelProcessor != null) OutgoingUdpChannelProcessor.Dispose();
+            if (IncomingUdpChannelProcessor != null) IncomingUdpChannelProcessor.Dispose();
         }
     }
 }

@@ -114,6 +114,7 @@ namespace Dratavo.SocketInterface
                 // Create UDP Socket.
                 _udpSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 _udpSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.PacketInformation, true);
+                _udpSocket.Bind(socket.LocalEndPoint);
 
                 var remoteEp = new IPEndPoint(_remoteAddress, Port);
 

@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Net.Sockets;
 
 namespace Dratavo.SocketInterface
@@ -34,6 +35,8 @@ namespace Dratavo.SocketInterface
             {
                 var udpS = UdpPool.Get();
                 udpS.AcceptSocket = UdpSocket;
+                var remoteEp = (IPEndPoint)Socket.RemoteEndPoint;
+                udpS.SetRemoteEndPoint(remoteEp.Address, remoteEp.Port);
 
                 Initialize(Socket, TcpPool, tcpS, tcpR, UdpSocket, UdpPool, udpS, true, null);
             }

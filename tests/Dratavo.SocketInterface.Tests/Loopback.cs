@@ -28,22 +28,31 @@ namespace Dratavo.SocketInterface.Tests
         public readonly TcpListener Listener = new TcpListener(IPAddress.Loopback, 0);
         public readonly TestClient Client;
         public readonly ServerSocketInterface Server;
+        public readonly Socket UdpSocket;
         public readonly BlockingCollection<Message> ClientMessages = new BlockingCollection<Message>();
         public readonly BlockingCollection<Message> ServerMessages = new BlockingCollection<Message>();
         public readonly TaskCompletionSource<SocketDisconnectEventArgs> ClientDisconnected = new TaskCompletionSource<SocketDisconnectEventArgs>();
         public readonly TaskCompletionSource<SocketDisconnectEventArgs> ServerDisconnected = new TaskCompletionSource<SocketDisconnectEventArgs>();
 
-        public Loopback(bool authenticate = true)
+        public Loopback(bool authenticate = true, bool udp = false)
         {
             Listener.Start();
-            Client = new TestClient(((IPEndPoint)Listener.LocalEndpoint).Port);
+            var port = ((IPEndPoint)Listener.LocalEndpoint).Port;
+            Client = new TestClient(port);
             Client.MessageReceived += (s, e) => ClientMessages.Add(e.Message);
             Client.Disconnected += (s, e) => ClientDisconnected.TrySetResult(e);
             var accept = Listener.AcceptSocketAsync();
             Assert.True(Client.Connect());
             Assert.True(accept.Wait(Timeout));
 
-            Server = new ServerSocketInterface((s, e) => ServerDisconnected.TrySetResult(e), 1, accept.Result, new SocketEventArgsPool(2, 3000), null, null);
+            if (udp)
+            {
+                // the server program's shared UDP socket, on the server's address and port.
+                UdpSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ReceiveTimeout = Timeout };
+                UdpSocket.Bind(new IPEndPoint(IPAddress.Loopback, port));
+            }
+            Server = new ServerSocketInterface((s, e) => ServerDisconnected.TrySetResult(e), 1, accept.Result, new SocketEventArgsPool(2, 3000),
+                UdpSocket, udp ? new SocketEventArgsPool(1, 3000) : null);
             Server.IsAuthenticated = authenticate;
             Server.MessageReceived += (s, e) => ServerMessages.Add(e.Message);
             Server.Initialize();
@@ -67,6 +76,7 @@ namespace Dratavo.SocketInterface.Tests
             Client.Dispose();
             Server.Dispose();
             Listener.Stop();
+            if (UdpSocket != null) UdpSocket.Dispose();
         }
     }
 }
