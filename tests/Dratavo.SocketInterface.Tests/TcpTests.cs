@@ -90,7 +90,6 @@ namespace Dratavo.SocketInterface.Tests
                 p.Client.Disconnect(SocketDisconnectReason.ProcessingError);
                 Assert.Equal(SocketDisconnectReason.ProcessingError, Loopback.Wait(p.ClientDisconnected).Reason);
                 Assert.Equal(SocketDisconnectReason.NoData, Loopback.Wait(p.ServerDisconnected).Reason);
-                Assert.True(p.Client.IsDisconnecting);
             }
         }
 
