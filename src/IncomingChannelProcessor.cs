@@ -60,6 +60,7 @@ namespace Dratavo.SocketInterface
                                 IsInitiatingCall = this._isInitiatingCall
                             });
                     }
+                    RaiseDisconnect(SocketDisconnectReason.ProcessingError);
                     return;
                 }
                 catch (Exception ex)

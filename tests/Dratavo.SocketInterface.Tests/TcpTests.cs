@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using Dratavo.SocketInterface.Exceptions;
 using Xunit;
 
 namespace Dratavo.SocketInterface.Tests
@@ -110,10 +109,14 @@ namespace Dratavo.SocketInterface.Tests
         [Theory]
         [InlineData(0)]
         [InlineData(Message.MaxMessageSize + 1)]
-        public void HeaderWithBodySizeOutOfRangeIsRefused(int bodySize)
+        public void HeaderWithBodySizeOutOfRangeDisconnects(int bodySize)
         {
-            var header = new MessageHeader(0, bodySize, 1, false).GetBytes();
-            Assert.Throws<HeaderParseException>(() => Message.FromIncoming().AddHeaderData(header, 0));
+            using (var p = new Loopback())
+            {
+                p.Client.Socket.Send(new MessageHeader(0, bodySize, 1, false).GetBytes());
+                Assert.Equal(SocketDisconnectReason.ProcessingError, Loopback.Wait(p.ServerDisconnected).Reason);
+                Assert.Empty(p.ServerMessages);
+            }
         }
     }
 }
