@@ -18,7 +18,7 @@ namespace Dratavo.SocketInterface
         public int Port { get; protected set; }
 
         public ClientSocketInterface(string hostName, int port, ClientSocketOptions options = ClientSocketOptions.TcpAndUdp)
-            : this(Dns.GetHostEntry(hostName).AddressList.FirstOrDefault(p => p.AddressFamily == AddressFamily.InterNetwork), port, ClientSocketOptions.TcpAndUdp)
+            : this(Dns.GetHostEntry(hostName).AddressList.OrderBy(p => p.AddressFamily != AddressFamily.InterNetwork).First(), port, ClientSocketOptions.TcpAndUdp)
         {
             _options = options;
         }
@@ -112,7 +112,7 @@ namespace Dratavo.SocketInterface
             if (_options == ClientSocketOptions.UdpOnly || _options == ClientSocketOptions.TcpAndUdp)
             {
                 // Create UDP Socket.
-                _udpSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                _udpSocket = new Socket(_remoteAddress.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
                 _udpSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.PacketInformation, true);
                 _udpSocket.Bind(socket.LocalEndPoint);
 

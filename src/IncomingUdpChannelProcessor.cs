@@ -42,6 +42,7 @@ namespace Dratavo.SocketInterface
                     var message = Message.FromIncoming();
                     var offset = message.AddHeaderData(data, 0);
                     offset += message.AddIncomingData(data, offset);
+                    if (!message.IsReceiveComplete) return; // Ignore malformed packets.
                     socketInterface.RaiseMessageReceived(message);
                 }
                 Trace("ProcessReceive");
