@@ -42,7 +42,7 @@ namespace Dratavo.SocketInterface
         protected bool Connect(int millisecondsTimeout = 2000)
         {
             IAsyncResult result = null;
-            bool result2 = false;
+            bool connected = false;
 
             var connecting = Connecting;
             if (connecting != null) connecting(this, EventArgs.Empty);
@@ -50,7 +50,7 @@ namespace Dratavo.SocketInterface
             try
             {
                 result = Socket.BeginConnect(_remoteAddress, Port, null, null);
-                result2 = result.AsyncWaitHandle.WaitOne(millisecondsTimeout, true);
+                connected = result.AsyncWaitHandle.WaitOne(millisecondsTimeout, true);
             }
             catch (SocketException s)
             {
@@ -58,7 +58,7 @@ namespace Dratavo.SocketInterface
                 try
                 {
                     Socket.Connect(_remoteAddress, Port);
-                    result2 = true;
+                    connected = true;
                 }
                 catch (Exception ex2)
                 {
@@ -68,7 +68,7 @@ namespace Dratavo.SocketInterface
 
             try
             {
-                if (result2 && result != null)
+                if (connected && result != null)
                 {
                     Socket.EndConnect(result);
                 }
@@ -76,12 +76,12 @@ namespace Dratavo.SocketInterface
             catch (Exception ex)
             {
                 Logger.Error(ex, "Failed to call EndConnect on connected socket.");
-                result2 = false;
+                connected = false;
             }
 
             try
             {
-                if (!result2 || !Socket.Connected)
+                if (!connected || !Socket.Connected)
                 {
                     Socket.Close(0);
                     return false;
