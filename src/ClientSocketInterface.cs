@@ -141,13 +141,13 @@ namespace Dratavo.SocketInterface
 
         private void Tcp_ReceiveCompleted(object sender, SocketAsyncEventArgs e)
         {
-            var e1 = (IncomingChannelProcessor)e.UserToken;
-            if (e1 == null)  return;
+            var processor = (IncomingChannelProcessor)e.UserToken;
+            if (processor == null)  return;
 
             // determine which type of operation just finished and call the associated handler.
             var op = e.LastOperation;
             if (op == SocketAsyncOperation.Receive)
-                e1.ProcessReceive(e);
+                processor.ProcessReceive(e);
             else
             {
                 throw new Exception("Invalid operation");
@@ -156,13 +156,13 @@ namespace Dratavo.SocketInterface
 
         private void Tcp_SendCompleted(object sender, SocketAsyncEventArgs e)
         {
-            var e1 = (OutgoingChannelProcessor)e.UserToken;
-            if (e1 == null)  return;
+            var processor = (OutgoingChannelProcessor)e.UserToken;
+            if (processor == null)  return;
 
             // determine which type of operation just finished and call the associated handler.
             var op = e.LastOperation;
             if (op == SocketAsyncOperation.Send)
-                e1.ProcessSend(e);
+                processor.ProcessSend(e);
             else
             {
                 throw new Exception("Invalid operation");
@@ -171,13 +171,13 @@ namespace Dratavo.SocketInterface
 
         private void Udp_SendCompleted(object sender, SocketAsyncEventArgs e)
         {
-            var e1 = (OutgoingChannelProcessor)e.UserToken;
-            if (e1 == null)  return;
+            var processor = (OutgoingChannelProcessor)e.UserToken;
+            if (processor == null)  return;
 
             // determine which type of operation just finished and call the associated handler.
             var op = e.LastOperation;
             if (op == SocketAsyncOperation.SendTo)
-                e1.ProcessSend(e);
+                processor.ProcessSend(e);
             else
             {
                 throw new Exception("Invalid operation");
@@ -186,13 +186,13 @@ namespace Dratavo.SocketInterface
 
         private void Udp_ReceiveCompleted(object sender, SocketAsyncEventArgs e)
         {
-            var e1 = (IncomingUdpChannelProcessor)e.UserToken;
-            if (e1 == null)  return;
+            var processor = (IncomingUdpChannelProcessor)e.UserToken;
+            if (processor == null)  return;
 
             // determine which type of operation just finished and call the associated handler.
             var op = e.LastOperation;
             if (op == SocketAsyncOperation.ReceiveFrom || op == SocketAsyncOperation.ReceiveMessageFrom)
-                e1.ProcessReceive(e);
+                processor.ProcessReceive(e);
             else
             {
                 throw new Exception("Invalid operation");
